@@ -105,21 +105,14 @@ static void locate(profile *p, const char *section, const char *key, int *head, 
     }
 }
 
-/* The key's value without the spaces around it, or NULL; it lives in p until unload. */
-static char *lookup(profile *p, const char *section, const char *key, const char *path)
+/* The text after the key's '=', or NULL; it lives in p until unload. */
+static const char *lookup(profile *p, const char *section, const char *key, const char *path)
 {
     int head, found, last;
-    const char *start, *end;
 
     load(path, p);
     locate(p, section, key, &head, &found, &last);
-    if (found < 0)
-        return NULL;
-    start = strchr(p->lines[found], '=') + 1;
-    end = start + strlen(start);
-    trim(&start, &end);
-    *(char *)end = '\0';
-    return (char *)start;
+    return found < 0 ? NULL : strchr(p->lines[found], '=') + 1;
 }
 
 int WritePrivateProfileString(const char *section, const char *key, const char *value, const char *path)
