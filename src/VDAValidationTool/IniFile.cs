@@ -1,10 +1,10 @@
 /*
  * Reads, writes and deletes keys in one INI file through the Win32 private-profile functions,
  * using a stored path. A packed entry, [section]key=value, is built by PackSectionKeyValueEntry
- * and split by UnPackSectionKeyValueEntry, and the array form of Write passes each part to the
- * three-argument Write. The constructor only records in Error whether the file exists. The
- * subclass targets a file in the parent of the system folder and, without administrator rights,
- * hands its entries to IniWrite.exe started elevated.
+ * and split by UnPackSectionKeyValueEntry, and the array form of Write passes the parts of each
+ * entry that unpacks to the three-argument Write. The constructor only records in Error whether
+ * the file exists. The subclass targets a file in the parent of the system folder and, without
+ * administrator rights, hands its entries to IniWrite.exe started elevated.
  */
 using System;
 using System.Runtime.InteropServices;
@@ -65,11 +65,12 @@ namespace VDAValidationTool
 
         public string[] UnPackSectionKeyValueEntry(string entry)
         {
-            // The key stops at the first '=' and the value takes the rest, so "[S]K=a=b" gives S,
-            // K and a=b; an entry that fails the pattern yields three empty strings.
-            Regex rx = new Regex(@"\[(?<section>.+)\](?<key>[^=]+)=(?<value>.+)");
+            // The section stops at the first ']', the key at the first '=' and the value, which may
+            // be empty, takes the rest, so "[S]K=a=b" gives S, K and a=b; an entry that fails the
+            // pattern yields three empty strings.
+            Regex rx = new Regex(@"\[(?<section>[^\]]+)\](?<key>[^=]+)=(?<value>.*)");
             Match match = rx.Match(entry);
-            if (match.Groups.Count == 4)
+            if (match.Success)
             {
                 return new string[] { match.Groups["section"].Value, match.Groups["key"].Value, match.Groups["value"].Value };
             }
@@ -81,6 +82,8 @@ namespace VDAValidationTool
             foreach (string sectionKeyValue in sectionKeyValues)
             {
                 string[] unpackedSectionKeyValueEntry = UnPackSectionKeyValueEntry(sectionKeyValue);
+                if (unpackedSectionKeyValueEntry[1] == "")
+                    continue;
                 Write(unpackedSectionKeyValueEntry[0], unpackedSectionKeyValueEntry[1], unpackedSectionKeyValueEntry[2]);
             }
         }
