@@ -83,7 +83,9 @@ namespace VDAValidationTool
             {
                 string[] unpackedSectionKeyValueEntry = UnPackSectionKeyValueEntry(sectionKeyValue);
                 if (unpackedSectionKeyValueEntry[1] == "")
+                {
                     continue;
+                }
                 Write(unpackedSectionKeyValueEntry[0], unpackedSectionKeyValueEntry[1], unpackedSectionKeyValueEntry[2]);
             }
         }
